@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Specialized;
+using System.Text;
+using System.Web;
+using System.Web.SessionState;
+using ZALNERA.SSO.Security;
+using ZALNERA.SSO.Utility;
+using ZALNERA.SSO.Utility.Logging;
+
+namespace ZALNERA.SSO.NClient
+{
+    /// <summary>
+    /// 生成新的登录票据信息（支队CAS端其作用）
+    /// </summary>
+    public sealed class SsoGetAuthContentsHttpHandler : IHttpHandler, IRequiresSessionState
+    {
+        private static readonly ILogger logger = LogManager.GetLogger(typeof(SsoGetAuthContentsHttpHandler));
+
+        #region IHttpHandler Members
+
+        /// <summary>
+        /// 是否可重用
+        /// </summary>
+        bool IHttpHandler.IsReusable
+        {
+            get { return true; }
+        }
+
+        /// <summary>
+        /// 处理请求
+        /// </summary>
+        /// <param name="context"></param>
+        void IHttpHandler.ProcessRequest(HttpContext context)
+        {
+            try
+            {
+                string url = context.Request.Url.AbsoluteUri;
+                //获取用户名：通过URL参数获取
+                string loginId = context.Request.QueryString["userID"];
+
+                if (string.IsNullOrEmpty(loginId))
+                {
+                    logger.Error("参数用户名 userID 为空");
+                    context.Response.ContentType = "text/plain";
+                    context.Response.Write("");
+                    context.Response.End();
+                }
+
+                logger.Error("参数用户名为:" + loginId);
+   
+                var clientVirifyCode = KeyGenerator.BytesGenerator.GeneratorCR1();
+                var clientVirifyCodeBase64String = GeneralConverter.ToBase64String(clientVirifyCode);
+
+                //Cookie内容填充
+                var contents = new NameValueCollection();
+                //CAS对应的用户标识为用GUID
+                contents["systemCodes"] = string.Format("{0},,,0,", SSOSettings.Instance.SystemCode);
+                contents["logonUserID"] = loginId;
+                contents["logonTime"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                contents["lastAccessTime"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                contents["expireTime"] = "00:00:00";
+                contents["passwordExpireDays"] = "-1";
+
+                string encryptResult = QueryStringHelper.MakeUrl(contents);
+
+                AuthTokenFacade auth = new AuthTokenFacade();
+                AuthContents ret = auth.Encrypt(encryptResult, clientVirifyCodeBase64String);
+                ret.LoginId = loginId;
+                if (ret != null)
+                {
+                    var sb = new StringBuilder();
+                    sb.AppendFormat("{0}:{1};", "AuthUser_AuthNum", ret.AuthNum);
+                    sb.AppendFormat("{0}:{1};", "AuthUser_AuthToken", ret.AuthToken);
+                    sb.AppendFormat("{0}:{1};", "AuthUser_AuthMAC", ret.AuthMAC);
+                    sb.AppendFormat("{0}:{1}", "AuthUser_LoginId", ret.LoginId);
+
+                    context.Response.ContentType = "text/plain";
+                    context.Response.Write(sb);
+                    context.Response.End();
+                   
+                }
+            }
+            catch (Exception ex)
+            {
+                logger.Error("生成Cookie时出现错误", ex);
+
+                context.Response.ContentType = "text/plain";
+                context.Response.Write("");
+                context.Response.End();
+            }
+        }
+
+        #endregion
+
+    }
+} 
