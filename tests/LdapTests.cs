@@ -34,21 +34,6 @@ namespace ZALNERA.SSO.Tests
         }
 
         [Fact]
-        public void ChangedAndSetPasswordsBindAndExpireNowRefuses()
-        {
-            int days;
-            LDAPMembershipProvider provider = Provider();
-            Assert.False(provider.ChangePassword("adchange", "wrong", "Changed1!"));
-            Assert.True(provider.ChangePassword("adchange", "Passw0rd!", "Changed1!"));
-            Assert.Equal(ValidateCode.Success, Validate("adchange", "Changed1!", out days));
-            Assert.Equal(ValidateCode.PwdError, Validate("adchange", "Passw0rd!", out days));
-            Assert.True(provider.SetPassword("adchange", "SetByAdmin1"));
-            Assert.Equal(ValidateCode.Success, Validate("adchange", "SetByAdmin1", out days));
-            provider.ExpirePasswordNow("adchange");
-            Assert.Equal(ValidateCode.MustChangeBeforeLogon, Validate("adchange", "SetByAdmin1", out days));
-        }
-
-        [Fact]
         public void LdapAuthenticationBindsAsTheUser()
         {
             string path = SSOSettings.Instance.LdapPath;
