@@ -1,6 +1,8 @@
 #!/usr/bin/env bash
-# Builds and runs the project's parts: `bash run.sh test` starts PostgreSQL and the directory stand-in,
-# builds everything, runs the tests and stops what it started.
+# Builds and runs the project's parts:
+#   bash run.sh test         starts PostgreSQL, the directory stand-in and both example sites, runs the tests, stops them
+#   bash run.sh client-site  serves examples/ClientSite (the business site) on app.example.test:8081
+#   bash run.sh sso-site     serves examples/SsoSite (the SSO login site) on sso.example.test:8082
 set -euo pipefail
 cd "$(dirname "$0")"
 run="$PWD/.run"
@@ -27,15 +29,55 @@ services() {
   if [ "$1" = start ]; then postgres_start; else postgres_stop; fi
   bash stubs/ldap/slapd.sh "$1" "$run/ldap"
 }
+# site_start NAME PORT: builds examples/NAME and serves it on 127.0.0.1:PORT (nginx) through mono-fastcgi-server4
+site_start() {
+  local root="$PWD/examples/$1" dir="$run/$1"
+  mkdir -p "$dir/tmp"
+  grep -q "app.example.test" /etc/hosts || echo "127.0.0.1 app.example.test sso.example.test app.example.org" >> /etc/hosts
+  dotnet build "$root/$1.csproj" -nologo -v q >/dev/null
+  sed -e "s|@RUN@|$dir|g" -e "s|@PORT@|$2|g" -e "s|@FCGI@|$(($2 + 1000))|g" -e "s|@ROOT@|$root|g" examples/nginx.conf > "$dir/nginx.conf"
+  TMPDIR="$dir/tmp" fastcgi-mono-server4 --applications="/:$root" --socket="tcp:127.0.0.1:$(($2 + 1000))" > "$dir/fastcgi.log" 2>&1 &
+  echo $! > "$dir/fastcgi.pid"
+  nginx -p "$dir" -c "$dir/nginx.conf" &
+  for _ in $(seq 120); do
+    [ "$(curl -s -o /dev/null -w "%{http_code}" "http://127.0.0.1:$2/")" != 502 ] && break
+    sleep 0.5
+  done
+}
+site_stop() {
+  local dir="$run/$1" pid
+  for pid in "$dir/nginx.pid" "$dir/fastcgi.pid"; do
+    [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null; rm -f "$pid"
+  done
+  return 0
+}
 case "${1:-}" in
   test)
-    services stop 2>/dev/null || true
+    site_stop ClientSite; site_stop SsoSite; services stop 2>/dev/null || true
     services start
-    trap 'services stop' EXIT
+    trap 'site_stop ClientSite; site_stop SsoSite; services stop' EXIT
+    site_start ClientSite 8081
+    site_start SsoSite 8082
     dotnet test Security.slnx
+    bash tests/sites.sh
+    ;;
+  client-site|sso-site)
+    # serves one example site until Ctrl-C; PostgreSQL and the directory stand-in are started unless running
+    if [ "$1" = client-site ]; then site=ClientSite port=8081; else site=SsoSite port=8082; fi
+    site_stop "$site"
+    if [ -f "$run/ldap/slapd.pid" ] && kill -0 "$(cat "$run/ldap/slapd.pid")" 2>/dev/null; then
+      trap 'site_stop $site' EXIT
+    else
+      services stop 2>/dev/null || true
+      services start
+      trap 'site_stop $site; services stop' EXIT
+    fi
+    site_start "$site" "$port"
+    echo "serving $site on http://$([ "$site" = SsoSite ] && echo sso || echo app).example.test:$port/ (Ctrl-C stops it)"
+    wait
     ;;
   *)
-    echo "usage: bash run.sh test" >&2
+    echo "usage: bash run.sh test | client-site | sso-site" >&2
     exit 2
     ;;
 esac

@@ -1,5 +1,6 @@
 using ZALNERA.SSO.Claims;
 using ZALNERA.SSO.Security;
+using KeyGenerator = ZALNERA.SSO.Security.KeyGenerator;
 using ZALNERA.SSO.Service;
 using ZALNERA.SSO.Tokens;
 using ZALNERA.SSO.Utility;

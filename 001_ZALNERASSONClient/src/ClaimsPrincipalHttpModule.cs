@@ -6,6 +6,7 @@ namespace ZALNERA.SSO.NClient
     using System.Security.Claims;
     using System.Web;
     using ZALNERA.SSO.Security;
+    using KeyGenerator = ZALNERA.SSO.Security.KeyGenerator;
     using ZALNERA.SSO.Utility;
     using ZALNERA.SSO.Utility.Logging;
 
@@ -260,7 +261,7 @@ namespace ZALNERA.SSO.NClient
             CookieDomain cookieDomain = GetCookieDomain(uri);
             if (cookieDomain != null)
             {
-                HttpContext.Current.Response.Redirect(cookieDomain.LoginUrl + "?reason=enhancedSecurity&RetutnUrl=" + HttpUtility.UrlEncode(uri.AbsoluteUri));
+                HttpContext.Current.Response.Redirect(cookieDomain.LoginUrl + "?reason=enhancedSecurity&ReturnUrl=" + HttpUtility.UrlEncode(uri.AbsoluteUri));
             }
         }
     }

@@ -2,10 +2,8 @@ using ZALNERA.SSO.Security;
 using ZALNERA.SSO.Security.KeyGenerator;
 using ZALNERA.SSO.Utility;
 using ZALNERA.SSO.Utility.Http;
-using ZALNERA.SSO.Utility.ActiveDirectory;
 using ZALNERA.SSO.Utility.Helpers;
 using System;
-using ZALNERA.SSO.Utility.MessageQueue;
 using System.IO;
 
 namespace ZALNERA.SSO.NClient

@@ -4,6 +4,7 @@ using System.Text;
 using System.Web;
 using System.Web.SessionState;
 using ZALNERA.SSO.Security;
+using KeyGenerator = ZALNERA.SSO.Security.KeyGenerator;
 using ZALNERA.SSO.Utility;
 using ZALNERA.SSO.Utility.Logging;
 
