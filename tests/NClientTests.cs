@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Reflection;
 using System.Web;
 using Xunit;
@@ -170,7 +171,8 @@ namespace ZALNERA.SSO.Tests
                 Assert.Contains("<IsForbidden>true</IsForbidden>", File.ReadAllText(setting));
                 Assert.Equal("OK", SsoForbiddenSystemManager.EditForbiddenSystemOnClient(false, site, ""));
                 Assert.Contains("<IsForbidden>false</IsForbidden>", File.ReadAllText(setting));
-                Assert.Equal("OK", SsoForbiddenSystemManager.EditForbiddenSystemOnClient(true, site, "http://app.example.test:8081", "127.0.0.1"));
+                Assert.Equal("OK", SsoForbiddenSystemManager.EditForbiddenSystemOnClient(true, "http://unresolved.example.test:8081/", "",
+                    Dns.GetHostAddresses("app.example.test")[0].ToString()));
                 Assert.Contains("<IsForbidden>true</IsForbidden>", File.ReadAllText(setting));
                 Assert.Contains("禁用系统操作OK", string.Concat(Array.ConvertAll(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory + "log"), File.ReadAllText)));
             }

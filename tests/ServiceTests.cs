@@ -123,7 +123,7 @@ namespace ZALNERA.SSO.Tests
             Web.Request("http://sso.example.test/ChangePassword.aspx");
             int days;
             string error;
-            Assert.NotNull(ActiveDiretoryOperation.CreateDirectoryEntry().Properties);
+            Assert.Equal("ad", ActiveDiretoryOperation.CreateDirectoryEntry().Properties["ou"].Value);
             Assert.False(ActiveDiretoryOperation.ModifyADUserPassword("adchange", "wrong", "Changed1!"));
             Assert.True(ActiveDiretoryOperation.ModifyADUserPassword("adchange", "Passw0rd!", "Changed1!"));
             Assert.Equal(ValidateCode.Success, LdapTests.Provider().ValidateUser("adchange", "Changed1!", out days, out error));
