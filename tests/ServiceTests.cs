@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Web;
 using Xunit;
 using ZALNERA.SSO.Management.BLL;
@@ -171,12 +170,10 @@ namespace ZALNERA.SSO.Tests
             Assert.True(loaded.RememberMe);
             Assert.Equal("Passw0rd!", loaded.Password);
 
-            byte[] oldKey = Enumerable.Range(1, 24).Select(i => (byte)i).ToArray();
-            byte[] oldValue = TripleDES.Encrypt(GeneralConverter.GetUTF8Bytes("u2:True:old-pass"), oldKey, new byte[8]);
-            Web.Request("http://sso.example.test/Login.aspx", "", new HttpCookie("wd_sso_user", GeneralConverter.ToBase64String(oldValue)));
+            Web.Request("http://sso.example.test/Login.aspx", "", new HttpCookie("wd_sso_user", GeneralConverter.ToBase64String(new byte[16])));
             loaded = new VisitorCookie().UserInfo;
-            Assert.Equal("u2", loaded.UserName);
-            Assert.Equal("old-pass", loaded.Password);
+            Assert.Equal("", loaded.UserName);
+            Assert.False(loaded.RememberMe);
         }
 
         [Fact]

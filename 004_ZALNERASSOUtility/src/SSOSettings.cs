@@ -67,8 +67,8 @@ namespace ZALNERA.SSO.Utility
                 DirectoryPath = Value("ActiveDirectory/@DirectoryPath"),
                 UserName = Value("ActiveDirectory/@UserName"),
                 Password = Value("ActiveDirectory/@Password"),
-                PasswordWarnExpireDays = Convert.ToInt32(Value("ActiveDirectory/@PasswordWarnExpireDays")),
-                AdvancePasswordWarnExpireDays = Convert.ToInt32(Value("ActiveDirectory/@AdvancePasswordWarnExpireDays"))
+                PasswordWarnExpireDays = Number("ActiveDirectory/@PasswordWarnExpireDays"),
+                AdvancePasswordWarnExpireDays = Number("ActiveDirectory/@AdvancePasswordWarnExpireDays")
             };
         }
 
@@ -80,6 +80,15 @@ namespace ZALNERA.SSO.Utility
         public string Value(string path)
         {
             return (string)_document.XPathEvaluate("string(/Settings/" + path + ")");
+        }
+
+        /// <summary>
+        /// 读取整数配置项，不存在时返回0
+        /// </summary>
+        private int Number(string path)
+        {
+            string value = Value(path);
+            return value == "" ? 0 : Convert.ToInt32(value);
         }
 
         public string Key2 { get { return Value("Key2"); } }
