@@ -47,7 +47,7 @@ site_start() {
 site_stop() {
   local dir="$run/$1" pid
   for pid in "$dir/nginx.pid" "$dir/fastcgi.pid"; do
-    [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null; rm -f "$pid"
+    [ -f "$pid" ] && { kill "$(cat "$pid")" 2>/dev/null || true; }; rm -f "$pid"
   done
   return 0
 }
