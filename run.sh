@@ -58,7 +58,8 @@ case "${1:-}" in
     trap 'site_stop ClientSite; site_stop SsoSite; services stop' EXIT
     site_start ClientSite 8081
     site_start SsoSite 8082
-    dotnet test Security.slnx
+    # a large nursery: no collection during the tests, so Mono never finalizes (and racily closes) their LDAP connections
+    MONO_GC_PARAMS=nursery-size=256m dotnet test Security.slnx
     bash tests/sites.sh
     ;;
   client-site|sso-site)
