@@ -43,7 +43,7 @@ namespace ZALNERA.SSO.Tests
             byte[] data = GeneralConverter.GetUTF8Bytes("单点登录 token");
             byte[] sealedData = TripleDES.Encrypt(data, key, iv);
             Assert.NotEqual(data, sealedData.Take(data.Length).ToArray());
-            Assert.Equal(data, TripleDES.Decrypt(sealedData, key, iv).Take(data.Length).ToArray());
+            Assert.Equal(data, TripleDES.Decrypt(sealedData, key, iv));
         }
     }
 }

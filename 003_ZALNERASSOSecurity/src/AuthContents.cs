@@ -130,7 +130,7 @@ namespace ZALNERA.SSO.Security
         /// <returns></returns>
         public override int GetHashCode()
         {
-            return (this.AuthNum.GetHashCode() + this.AuthToken.GetHashCode() + this.AuthMAC.GetHashCode());
+            return (this.AuthNum.ToUpper().GetHashCode() + this.AuthToken.ToUpper().GetHashCode() + this.AuthMAC.ToUpper().GetHashCode());
         }
 
         /// <summary>

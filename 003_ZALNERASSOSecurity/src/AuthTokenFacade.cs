@@ -87,7 +87,7 @@ namespace ZALNERA.SSO.Security
                 hashCodeBuilder.Append(string.Format("{0:x2}", item));
             }
             //做哈希的校验
-            if(!hashCodeBuilder.ToString().ToLower().Equals(content.AuthMAC.ToLower()))
+            if(!hashCodeBuilder.ToString().ToLower().Equals(content.AuthMAC?.ToLower()))
             {
                 return string.Empty;
             }

@@ -47,9 +47,9 @@ namespace ZALNERA.SSO.Security
             provider.BlockSize = 64;
             provider.FeedbackSize = 8;
             CryptoStream decStream = new CryptoStream(stream, provider.CreateDecryptor(key, iv), CryptoStreamMode.Read);
-            byte[] result = new byte[buffer.Length];
-            decStream.Read(result, 0, result.Length);
-            return result;
+            System.IO.MemoryStream result = new System.IO.MemoryStream();
+            decStream.CopyTo(result);
+            return result.ToArray();
         }
     }
 }
