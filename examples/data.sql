@@ -19,4 +19,5 @@ INSERT INTO Users (LoginID, UserName, Pwd, UserAccountControl, PwdLastSet) VALUE
 INSERT INTO AuthInfo VALUES ('u1', 'APP'), ('u1', 'HR'), ('u1', 'MAIL'), ('unever', 'APP'), ('uwarn', 'APP'),
   ('aduser', 'APP'), ('ldapuser', 'APP');
 INSERT INTO SystemUserBlock VALUES ('u1', 'HR');
-INSERT INTO UserAuthType (LoginID, AuthType, InAD, InLDAP) VALUES ('aduser', 1, true, false), ('ldapuser', 2, false, true);
+INSERT INTO UserAuthType (LoginID, AuthType, InAD, InLDAP) VALUES ('aduser', 1, true, false), ('ldapuser', 2, false, true),
+  ('ldaponly', 0, false, false);

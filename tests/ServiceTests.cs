@@ -106,6 +106,7 @@ namespace ZALNERA.SSO.Tests
             {
                 Assert.NotNull(Login("aduser", "Passw0rd!", "APP", out code));
                 Assert.Equal(ValidateCode.UserNotExists, Refusal("u1"));
+                Assert.True(SecurityTokenService.ValidateUser("ldaponly", "LdapPass1", out code));
             });
             Web.WithSetting("UserSource", "LDAPtoAD", () => Assert.NotNull(Login("ldapuser", "LdapPass1", "APP", out code)));
             var authType = new UserAuthTypeService().GetModel("ldapuser");

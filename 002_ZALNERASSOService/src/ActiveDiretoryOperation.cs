@@ -28,12 +28,13 @@ namespace ZALNERA.SSO.Service {
             bool result = false;
             try {
                 ActiveDirectoryConfiguration daSettings = SSOSettings.Instance.ActiveDirectorySettings;
-                DirectoryEntry root = new DirectoryEntry();
-                root.Path = "LDAP://" + daSettings.Server + "/" + daSettings.DirectoryPath;
-                root.Username = userName;
-                root.Password = password;
-                object nativeObject = root.NativeObject;
-                result = true;
+                using (DirectoryEntry root = new DirectoryEntry()) {
+                    root.Path = "LDAP://" + daSettings.Server + "/" + daSettings.DirectoryPath;
+                    root.Username = userName;
+                    root.Password = password;
+                    object nativeObject = root.NativeObject;
+                    result = true;
+                }
             } catch (Exception) {
                 logger.Info(string.Format("{0}^用户 {0} 验证密码失败", userName));
             }

@@ -118,9 +118,11 @@ namespace ZALNERA.SSO.Service {
                                 error = "用户名或密码错误";
                             }
                             if (userAuthType.AuthType != 1) {
-                                ValidateCode codeValide = provider.ValidateUser(userName, password,out passwordExpire, out error);
+                                int adPasswordExpire;
+                                ValidateCode codeValide = provider.ValidateUser(userName, password,out adPasswordExpire, out error);
                                 if (codeValide == ValidateCode.Success) {
                                     validateCode = ValidateCode.Success;
+                                    passwordExpire = adPasswordExpire;
                                     userAuthType.InAD = true;
                                     userAuthType.AuthType = 1;
                                 } else if (codeValide != ValidateCode.UserNotExists) {

@@ -52,7 +52,8 @@ namespace ZALNERA.SSO.Service
             DateTime clientDate = DateTime.Now;
             if (thirdData != null && thirdData.Length > 0 && thirdData[0] != null)
             {
-                DateTime.TryParse(thirdData[0].ToString(), out clientDate); // 解析客户端时间，如果解析不了也没太关系，同时考虑客户端能相信的认识
+                DateTime parsedDate;
+                if (DateTime.TryParse(thirdData[0].ToString(), out parsedDate)) clientDate = parsedDate; // 解析客户端时间，如果解析不了也没太关系，同时考虑客户端能相信的认识
             }
 
 
