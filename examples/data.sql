@@ -13,11 +13,12 @@ INSERT INTO Users (LoginID, UserName, Pwd, UserAccountControl, PwdLastSet) VALUE
   ('uexpired', '已过期', 'f4a69973e7b0bf9d160f9f60e3c3acd2494beb0d', 512, now() - interval '100 days'),
   ('uwarn', '将过期', 'f4a69973e7b0bf9d160f9f60e3c3acd2494beb0d', 512, now() - interval '40 days'),
   ('uoa', '只有办公', 'f4a69973e7b0bf9d160f9f60e3c3acd2494beb0d', 512, now() - interval '10 days'),
+  ('uquote', '张 "小三"', 'f4a69973e7b0bf9d160f9f60e3c3acd2494beb0d', 512, now() - interval '10 days'),
   -- users of the directory stand-in (stubs/ldap/users.ldif): their passwords are checked there
   ('aduser', 'AD 用户', NULL, 512, now()),
   ('ldapuser', 'LDAP 迁移', NULL, 512, now());
 INSERT INTO AuthInfo VALUES ('u1', 'APP'), ('u1', 'HR'), ('u1', 'MAIL'), ('unever', 'APP'), ('uwarn', 'APP'),
-  ('aduser', 'APP'), ('ldapuser', 'APP');
+  ('uquote', 'APP'), ('aduser', 'APP'), ('ldapuser', 'APP');
 INSERT INTO SystemUserBlock VALUES ('u1', 'HR');
 INSERT INTO UserAuthType (LoginID, AuthType, InAD, InLDAP) VALUES ('aduser', 1, true, false), ('ldapuser', 2, false, true),
   ('ldaponly', 0, false, false);

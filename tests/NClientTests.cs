@@ -106,8 +106,8 @@ namespace ZALNERA.SSO.Tests
 
             var codes = (Dictionary<string, SystemCodeInfo>)typeof(NClient.ClaimsAuthorizationManager)
                 .GetMethod("ConvertToSystemCodes", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(new NClient.ClaimsAuthorizationManager(), new object[] { "APP,业务,1,3,http://app/;;bad;MAIL,邮件,0,4,http://mail/" });
-            Assert.Equal(new[] { "APP", "MAIL" }, codes.Keys);
+                .Invoke(new NClient.ClaimsAuthorizationManager(), new object[] { "APP,业务,1,3,http://app/;;bad;OA,办公,1;MAIL,邮件,0,4,http://mail/" });
+            Assert.Equal(new[] { "APP", "OA", "MAIL" }, codes.Keys);
             Assert.True(codes["APP"].Display);
             Assert.False(codes["MAIL"].Display);
             Assert.Equal(3, codes["APP"].OrderIndex);
@@ -161,7 +161,8 @@ namespace ZALNERA.SSO.Tests
         [Fact]
         public void ForbidCallReachesTheRunningSiteInEachForm()
         {
-            Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "log");
+            string log = AppDomain.CurrentDomain.BaseDirectory + "log";
+            if (Directory.Exists(log)) Directory.Delete(log, true);
             string site = "http://app.example.test:8081/";
             string setting = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../examples/ClientSite/Setting.xml");
             string original = File.ReadAllText(setting);
@@ -174,7 +175,7 @@ namespace ZALNERA.SSO.Tests
                 Assert.Equal("OK", SsoForbiddenSystemManager.EditForbiddenSystemOnClient(true, "http://unresolved.example.test:8081/", "",
                     Dns.GetHostAddresses("app.example.test")[0].ToString()));
                 Assert.Contains("<IsForbidden>true</IsForbidden>", File.ReadAllText(setting));
-                Assert.Contains("禁用系统操作OK", string.Concat(Array.ConvertAll(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory + "log"), File.ReadAllText)));
+                Assert.Contains("禁用系统操作OK", string.Concat(Array.ConvertAll(Directory.GetFiles(log), File.ReadAllText)));
             }
             finally
             {
@@ -185,13 +186,19 @@ namespace ZALNERA.SSO.Tests
         [Fact]
         public void AuthContentsHandlerIssuesTokenCookiesForAUser()
         {
-            var writer = new StringWriter();
-            var context = new HttpContext(new HttpRequest("", "http://app.example.test/getAuthContents.axd", "userID=x1"), new HttpResponse(writer));
-            HttpContext.Current = context;
-            ((IHttpHandler)new SsoGetAuthContentsHttpHandler()).ProcessRequest(context);
-            context.Response.Flush();
+            Func<string, string> call = query =>
+            {
+                var writer = new StringWriter();
+                var context = new HttpContext(new HttpRequest("", "http://app.example.test/getAuthContents.axd", query), new HttpResponse(writer));
+                HttpContext.Current = context;
+                ((IHttpHandler)new SsoGetAuthContentsHttpHandler()).ProcessRequest(context);
+                context.Response.Flush();
+                return writer.ToString();
+            };
+            string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            Assert.Equal("", call("userID=x1"));
             var cookies = new Dictionary<string, string>();
-            foreach (string pair in writer.ToString().Split(';'))
+            foreach (string pair in call("userID=x1&sdate=" + HttpUtility.UrlEncode(now) + "&sign=" + MD5Helper.GetMD5("x1" + now + SSOSettings.Instance.Key2)).Split(';'))
             {
                 cookies[pair.Substring(0, pair.IndexOf(':'))] = pair.Substring(pair.IndexOf(':') + 1);
             }

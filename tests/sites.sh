@@ -17,12 +17,14 @@ setting() { sed -i "$1" "$setting"; sleep 0.1; }
 check "no cookies: to the SSO login with a new challenge" "$(get "$app/Default.aspx")" \
   "^Location: $sso/Login.aspx\?challenge=[^&]{300,}&systemCode=APP&ReturnUrl=http%3a%2f%2fapp.example.test%3a8081%2fDefault.aspx"
 check "excluded file passes" "$(get "$app/getAuthContents.axd")" "^HTTP/1.1 200"
-check "referrer from another trusted domain: to its CrossdomainUrl" "$(get -H "Referer: http://app.example.org/x.aspx" "$app/Default.aspx")" \
-  "^Location: http://sso.example.org/CrossDomain.aspx\?ReturnUrl=http://app.example.test/Default.aspx&ReturnHost=app.example.test"
+check "referrer from another trusted domain: to its CrossdomainUrl" "$(get -H "Referer: http://app.example.org/x.aspx" "$app/Default.aspx?a=1&b=2")" \
+  "^Location: http://sso.example.org/CrossDomain.aspx\?ReturnUrl=http%3a%2f%2fapp.example.test%2fDefault.aspx%3fa%3d1%26b%3d2&ReturnHost=app.example.test"
 check "untrusted referrer: to login, enhancedSecurity" "$(get -H "Referer: http://evil.example.net/" "$app/Default.aspx")" \
   "^Location: $sso/Login.aspx\?reason=enhancedSecurity&ReturnUrl=http%3a%2f%2fapp.example.test%3a8081%2fDefault.aspx"
 setting 's|<IsForbidden>false</IsForbidden>|<IsForbidden>true</IsForbidden>|'
 check "forbidden system: to the tip URL" "$(get "$app/Default.aspx")" "^Location: $sso/Forbidden.html"
+check "forbidden system, untrusted referrer, host of no cookie domain: to the tip URL" \
+  "$(get -H "Referer: http://evil.example.net/" "http://127.0.0.1:8081/Default.aspx")" "^Location: $sso/Forbidden.html"
 setting 's|<IsForbidden>true</IsForbidden>|<IsForbidden>false</IsForbidden>|'
 
 # issue 6 and jobs 11, 12: sign on through the SSO site and come back to the page with its script
@@ -45,11 +47,15 @@ check "after logout the page sends to login" "$(get "$app/Default.aspx")" "^Loca
 post OA uoa 'Passw0rd!' > /dev/null
 check "a token without this system: to login with its message" "$(get "$app/Default.aspx")" \
   "^Location: $sso/Login.aspx\?.*&message=%e6%82%a8%e6%b2%a1%e6%9c%89%e8%ae%bf%e9%97%ae%e8%af%a5%e7%b3%bb%e7%bb%9f%e7%9a%84%e6%9d%83%e9%99%90"
+post APP uquote 'Passw0rd!' > /dev/null
+check "a real name with quotes stays a string in the page's script" "$(get "$app/Default.aspx")" 'var realname="张 \\"小三\\"";'
 
 # jobs 13, 14, 16: the handlers
 check "business site logout expires every cookie" "$(get "$app/logout.axd")" "^Set-Cookie: AuthUser_AuthMAC=; path=/; expires="
 check "forbid call with a bad sign" "$(get "$app/updateIsForbidden.axd?isForbidden=true&sdate=$(date '+%F%%20%T')&sign=x")" "签名错误"
-check "token cookies for a user" "$(get "$app/getAuthContents.axd?userID=u1")" "^AuthUser_AuthNum:.+;AuthUser_AuthToken:.+;AuthUser_AuthMAC:[0-9a-f]{64};AuthUser_LoginId:u1$"
+sdate=$(date '+%F %T') key2=$(sed -n 's|.*<Key2>\(.*\)</Key2>.*|\1|p' "$setting")
+sign=$(printf '%s' "u1$sdate$key2" | md5sum | cut -d' ' -f1)
+check "token cookies for a user, signed with Key2" "$(get "$app/getAuthContents.axd?userID=u1&sdate=${sdate/ /%20}&sign=$sign")" "^AuthUser_AuthNum:.+;AuthUser_AuthToken:.+;AuthUser_AuthMAC:[0-9a-f]{64};AuthUser_LoginId:u1$"
 check "no token cookies without a user" "$(get "$app/getAuthContents.axd")" "Content-Length: 0"
 
 # job 10: local mode, without the SSO site

@@ -89,7 +89,7 @@ namespace ZALNERA.SSO.NClient
                         if (context.Items["realName"] != null)
                         {
                             string RealName = context.Items["realName"].ToString();
-                            sb.AppendFormat("var realname=\"{0}\";",RealName);
+                            sb.AppendFormat("var realname=\"{0}\";",HttpUtility.JavaScriptStringEncode(RealName));
                         }
                         if (context.Items["passwordExpireDays"] != null)
                         {

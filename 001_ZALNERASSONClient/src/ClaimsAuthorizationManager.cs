@@ -103,7 +103,7 @@ namespace ZALNERA.SSO.NClient
             logger.Debug(string.Format("客户端与服务器时间间隔:{0:00} {1:00}:{2:00}:{3:00}", systemExpireTime.Days, systemExpireTime.Hours, systemExpireTime.Minutes, systemExpireTime.Seconds));
             //重置当前时间 
             cookieToken.ExpireTime = systemExpireTime;
-            logger.Debug(string.Format("用户 {0} 的Cookie过期时间为:{0:yyyy-MM-dd HH:mm:ss}", DateTime.Now.Add(cookieToken.ExpireTime)));
+            logger.Debug(string.Format("用户 {0} 的Cookie过期时间为:{1:yyyy-MM-dd HH:mm:ss}", paras["logonUserID"], DateTime.Now.Add(cookieToken.ExpireTime)));
             var logonUserId = paras["logonUserID"];
             if (string.IsNullOrEmpty(logonUserId))
             {
@@ -227,8 +227,8 @@ namespace ZALNERA.SSO.NClient
                                 SystemCode = code[0],
                                 Name = code[1],
                                 Display = code[2] == "1" ? true : false,
-                                OrderIndex = Convert.ToInt32(code[3]),
-                                SystemURL = code[4]
+                                OrderIndex = code.Length > 3 ? Convert.ToInt32(code[3]) : 0,
+                                SystemURL = code.Length > 4 ? code[4] : string.Empty
                             });
                         }
                     }

@@ -42,7 +42,7 @@ namespace ZALNERA.SSO.NClient
                 return false;
             }
             var sessionId = context.Session == null
-                ? context.Request.Cookies["ASP.NET_SessionId"].Value
+                ? (context.Request.Cookies["ASP.NET_SessionId"]?.Value ?? cookieToken.AuthNum)
                 : context.Session.SessionID;
             var userCache = UserCacheManager.Get(sessionId);
             if (userCache == null)

@@ -47,7 +47,7 @@ namespace ZALNERA.SSO.NClient
                 {
                     RedirectToCrossDomain(referrerDomain, targetUri, referrerUri);
                 }
-                else if (IsFromOtherDomain(HttpContext.Current))
+                else if (IsFromOtherDomain(HttpContext.Current) && GetCookieDomain(request.Url) != null)
                 {
                     logger.Info(string.Format("因访问来源（Referer）来自于非信任域，因此需要重新登录。\\r\\n\r\n\\tRequest.UrlReferrer={0}\\r\\n\r\n\\tRequest.Url={1}\\r\\n", HttpContext.Current.Request.UrlReferrer, HttpContext.Current.Request.Url));
                     RedirectToRelogin(HttpContext.Current);
@@ -245,7 +245,7 @@ namespace ZALNERA.SSO.NClient
                 logger.Info(String.Format("发生跨域跳转，从{0}，跳转到{1}",referrerUriString , targetUri.AbsoluteUri));
 
 
-                HttpContext.Current.Response.Redirect(referrerDomain.CrossdomainUrl + "?ReturnUrl=" + targetUri.AbsoluteUri.ReplaceUrlPort() + "&ReturnHost=" + HttpUtility.UrlEncode(targetUri.Host, System.Text.Encoding.UTF8));
+                HttpContext.Current.Response.Redirect(referrerDomain.CrossdomainUrl + "?ReturnUrl=" + HttpUtility.UrlEncode(targetUri.AbsoluteUri.ReplaceUrlPort(), System.Text.Encoding.UTF8) + "&ReturnHost=" + HttpUtility.UrlEncode(targetUri.Host, System.Text.Encoding.UTF8));
             }
         }
 

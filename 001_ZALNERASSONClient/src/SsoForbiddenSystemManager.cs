@@ -38,11 +38,11 @@ namespace ZALNERA.SSO.NClient
                 string sign = MD5Helper.GetMD5(isforbidden1 + logontime + SSOSettings.Instance.Key2);
                 string strporet = "";
                 Uri aUri = new Uri(SystemURL);
-                if (aUri.Port != 80)
+                if (!aUri.IsDefaultPort)
                 {
                     strporet = ":" + aUri.Port.ToString();;
                 }
-                result= SyncHttp.HttpGet("http://" + aUri.Host + strporet + "/updateIsForbidden.axd",
+                result= SyncHttp.HttpGet(aUri.Scheme + "://" + aUri.Host + strporet + "/updateIsForbidden.axd",
                     "isForbidden=" + isforbidden1 + "&sign=" + sign + "&sdate=" + logontime);
                 
             }
@@ -84,7 +84,7 @@ namespace ZALNERA.SSO.NClient
                 string sign = MD5Helper.GetMD5(isforbidden1 + logontime + SSOSettings.Instance.Key2);
                 string strporet = "";
                 Uri aUri = new Uri(SystemURL);
-                if (aUri.Port != 80)
+                if (!aUri.IsDefaultPort)
                 {
                     strporet = ":" + aUri.Port.ToString(); ;
                 }
@@ -94,16 +94,16 @@ namespace ZALNERA.SSO.NClient
                 {
                     if (SystemRootUrl.EndsWith("/"))
                     {
-                        theSystemRootUrl = SystemRootUrl;
+                        theSystemRootUrl = SystemRootUrl.TrimEnd('/');
                     }
                     else
                     {
-                        theSystemRootUrl = SystemRootUrl + "/";
+                        theSystemRootUrl = SystemRootUrl;
                     }
                 }
                 else
                 {
-                    theSystemRootUrl = "http://" + aUri.Host + strporet;
+                    theSystemRootUrl = aUri.Scheme + "://" + aUri.Host + strporet;
                 }
 
 
@@ -153,7 +153,7 @@ namespace ZALNERA.SSO.NClient
                 string strporet = "";
                 Uri aUri = new Uri(SystemURL);
               
-                if (aUri.Port != 80)
+                if (!aUri.IsDefaultPort)
                 {
                     strporet = ":" + aUri.Port.ToString(); ;
                 }
@@ -163,16 +163,16 @@ namespace ZALNERA.SSO.NClient
                 {
                     if (SystemRootUrl.EndsWith("/"))
                     {
-                        theSystemRootUrl = SystemRootUrl;
+                        theSystemRootUrl = SystemRootUrl.TrimEnd('/');
                     }
                     else
                     {
-                        theSystemRootUrl = SystemRootUrl + "/";
+                        theSystemRootUrl = SystemRootUrl;
                     }
                 }
                 else
                 {
-                    theSystemRootUrl = "http://" + aUri.Host + strporet;
+                    theSystemRootUrl = aUri.Scheme + "://" + aUri.Host + strporet;
                 }
 
 
@@ -201,8 +201,8 @@ namespace ZALNERA.SSO.NClient
             string file = "Forbidden_"+DateTime.Now.ToLongDateString() + "_log.txt";
 
             FileInfo logFile = new FileInfo(filedir + file);
-
-            using (FileStream fs = logFile.OpenWrite())
+            Directory.CreateDirectory(filedir);
+            using (FileStream fs = logFile.Open(FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
             {
                 StreamWriter wr = new StreamWriter(fs);
                 wr.BaseStream.Seek(0, SeekOrigin.End);

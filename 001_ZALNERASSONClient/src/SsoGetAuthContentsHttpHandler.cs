@@ -6,6 +6,7 @@ using System.Web.SessionState;
 using ZALNERA.SSO.Security;
 using KeyGenerator = ZALNERA.SSO.Security.KeyGenerator;
 using ZALNERA.SSO.Utility;
+using ZALNERA.SSO.Utility.Helpers;
 using ZALNERA.SSO.Utility.Logging;
 
 namespace ZALNERA.SSO.NClient
@@ -48,6 +49,18 @@ namespace ZALNERA.SSO.NClient
                 }
 
                 logger.Error("参数用户名为:" + loginId);
+                //调用方须以Key2签名：sign为userID+sdate+Key2的MD5，sdate须在5分钟之内
+                string sdate = context.Request.QueryString["sdate"];
+                DateTime signDate;
+                if (!DateTime.TryParse(sdate, out signDate) || signDate < DateTime.Now.AddMinutes(-5) || signDate > DateTime.Now.AddMinutes(5)
+                    || context.Request.QueryString["sign"] != MD5Helper.GetMD5(loginId + sdate + SSOSettings.Instance.Key2))
+                {
+                    logger.Error("签名错误或时间无效，不生成票据");
+                    context.Response.ContentType = "text/plain";
+                    context.Response.Write("");
+                    context.Response.End();
+                    return;
+                }
    
                 var clientVirifyCode = KeyGenerator.BytesGenerator.GeneratorCR1();
                 var clientVirifyCodeBase64String = GeneralConverter.ToBase64String(clientVirifyCode);
