@@ -16,7 +16,7 @@ postgres_start() {
   chown postgres "$data"
   su postgres -c "'$bin/initdb' -A trust -U postgres -D '$data/db' >/dev/null && '$bin/pg_ctl' -D '$data/db' -l '$data/log' -w -o \"-k '$data' -p 5433 -c listen_addresses=127.0.0.1\" start >/dev/null"
   psql -q -h 127.0.0.1 -p 5433 -U postgres -c "CREATE DATABASE sso"
-  cat 002_ZALNERASSOService/db/schema.sql examples/data.sql | psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -p 5433 -U postgres -d sso
+  cat ZALNERA.SSO.Service/db/schema.sql examples/data.sql | psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -p 5433 -U postgres -d sso
 }
 postgres_stop() {
   [ -f "$run/pg.dir" ] || return 0
