@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# The sign-on flow and NClient's jobs, asked of the running example sites with curl as a browser would ask.
+# The sign-on flow and NClient's modules and handlers, asked of the running example sites with curl as a browser would ask.
 # run.sh test starts the sites (app.example.test:8081, sso.example.test:8082) before it calls this.
 set -uo pipefail
 app=http://app.example.test:8081 sso=http://sso.example.test:8082
@@ -13,7 +13,7 @@ check() { # check NAME TEXT PATTERN: TEXT holds the extended regex PATTERN
 get() { curl -s -i -b "$jar" -c "$jar" "$@"; }
 setting() { sed -i "$1" "$setting"; sleep 0.1; }
 
-# job 9: the guard in front of every page
+# the guard in front of every page
 check "no cookies: to the SSO login with a new challenge" "$(get "$app/Default.aspx")" \
   "^Location: $sso/Login.aspx\?challenge=[^&]{300,}&systemCode=APP&ReturnUrl=http%3a%2f%2fapp.example.test%3a8081%2fDefault.aspx"
 check "excluded file passes" "$(get "$app/getAuthContents.axd")" "^HTTP/1.1 200"
@@ -27,7 +27,7 @@ check "forbidden system, untrusted referrer, host of no cookie domain: to the ti
   "$(get -H "Referer: http://evil.example.net/" "http://127.0.0.1:8081/Default.aspx")" "^Location: $sso/Forbidden.html"
 setting 's|<IsForbidden>true</IsForbidden>|<IsForbidden>false</IsForbidden>|'
 
-# issue 6 and jobs 11, 12: sign on through the SSO site and come back to the page with its script
+# sign on through the SSO site and come back to the page with its script
 login=$(get -L "$app/Default.aspx")
 check "the login form carries the challenge and the return URL" "$login" 'name="ReturnUrl" value="http://app.example.test:8081/Default.aspx"'
 challenge=$(grep -o 'name="challenge" value="[^"]*"' <<< "$login" | sed 's/.*value="//; s/"$//')
@@ -50,7 +50,7 @@ check "a token without this system: to login with its message" "$(get "$app/Defa
 post APP uquote 'Passw0rd!' > /dev/null
 check "a real name with quotes stays a string in the page's script" "$(get "$app/Default.aspx")" 'var realname="张 \\"小三\\"";'
 
-# jobs 13, 14, 16: the handlers
+# the handlers
 check "business site logout expires every cookie" "$(get "$app/logout.axd")" "^Set-Cookie: AuthUser_AuthMAC=; path=/; expires="
 check "forbid call with a bad sign" "$(get "$app/updateIsForbidden.axd?isForbidden=true&sdate=$(date '+%F%%20%T')&sign=x")" "签名错误"
 sdate=$(date '+%F %T') key2=$(sed -n 's|.*<Key2>\(.*\)</Key2>.*|\1|p' "$setting")
@@ -58,7 +58,7 @@ sign=$(printf '%s' "u1$sdate$key2" | md5sum | cut -d' ' -f1)
 check "token cookies for a user, signed with Key2" "$(get "$app/getAuthContents.axd?userID=u1&sdate=${sdate/ /%20}&sign=$sign")" "^AuthUser_AuthNum:.+;AuthUser_AuthToken:.+;AuthUser_AuthMAC:[0-9a-f]{64};AuthUser_LoginId:u1$"
 check "no token cookies without a user" "$(get "$app/getAuthContents.axd")" "Content-Length: 0"
 
-# job 10: local mode, without the SSO site
+# local mode, without the SSO site
 setting 's|<LocalModel Enabled="false"|<LocalModel Enabled="true"|'
 rm -f "$jar"
 check "local mode: to the local login page" "$(get "$app/Default.aspx")" "^Location: /LocalModelPage/html/Login.html\?ReturnUrl=%2fDefault.aspx"
