@@ -21,8 +21,8 @@ namespace ZALNERA.SSO.Security
         /// <returns></returns>
         public AuthContents Encrypt(string token, string challengeNumber)
         {
-            byte[] key1 = GeneralConverter.FromBase64String(challengeNumber);
-            TripleDESKeyGenerator keyGenerator = new TripleDESKeyGenerator(key1);
+            byte[] clientRandom1 = GeneralConverter.FromBase64String(challengeNumber);
+            TripleDESKeyGenerator keyGenerator = new TripleDESKeyGenerator(clientRandom1);
             byte[] key = keyGenerator.GenerateKey();
             byte[] iv = keyGenerator.GenerateIV();
 
@@ -31,7 +31,7 @@ namespace ZALNERA.SSO.Security
             byte[] rawDESEncrypt = this.TripleDESEncrypt(rawTokenBytes, key, iv);
 
             //矩阵数据转换
-            byte[] matrixEncrypt = this.MatrixEncrypt(rawDESEncrypt, key, iv, key1);
+            byte[] matrixEncrypt = this.MatrixEncrypt(rawDESEncrypt, key, iv, clientRandom1);
 
             //哈希散列值
             byte[] hashCode = this.ComputeHash(matrixEncrypt);
@@ -52,7 +52,6 @@ namespace ZALNERA.SSO.Security
             authContent.AuthNum = challengeNumber;
             authContent.AuthToken = GeneralConverter.ToBase64String(matrixEncrypt);
             authContent.AuthMAC = hashCodeBuilder.ToString();
-            string str = this.Decrypt(authContent, challengeNumber);
             return authContent;
         }
 
@@ -98,11 +97,11 @@ namespace ZALNERA.SSO.Security
             byte[] rawByteDES = this.MatrixDecrypt(matrixEncrypt, out key, out iv, clientRandom1);
 
             //3DES解密
-            byte[] decriptBytes = this.TripleDESDecrypt(rawByteDES, key, iv);
+            byte[] decryptBytes = this.TripleDESDecrypt(rawByteDES, key, iv);
 
             //原数据
-            string decriptString = GeneralConverter.GetUTF8String(decriptBytes).TrimEnd('\0');
-            return decriptString;
+            string decryptString = GeneralConverter.GetUTF8String(decryptBytes).TrimEnd('\0');
+            return decryptString;
         }
 
         #region - 私有函数 -
@@ -113,8 +112,7 @@ namespace ZALNERA.SSO.Security
         /// <returns></returns>
         private byte[] TripleDESEncrypt(byte[] buffer, byte[] key, byte[] iv)
         {
-            byte[] encrypt = TripleDES.Encrypt(buffer, key, iv);
-            return encrypt;
+            return TripleDES.Encrypt(buffer, key, iv);
         }
 
         /// <summary>
@@ -126,8 +124,7 @@ namespace ZALNERA.SSO.Security
         /// <returns></returns>
         private byte[] TripleDESDecrypt(byte[] buffer, byte[] key, byte[] iv)
         {
-            byte[] decrypt = TripleDES.Decrypt(buffer, key, iv);
-            return decrypt;
+            return TripleDES.Decrypt(buffer, key, iv);
         }
 
         /// <summary>
@@ -157,10 +154,10 @@ namespace ZALNERA.SSO.Security
         private byte[] MatrixDecrypt(byte[] buffer, out byte[] key, out byte[] iv, byte[] clientRandom1)
         {
             MixUpAlgorithm.MixUpAlgorithm algorithm = MixUpAlgorithmFactory.Create(clientRandom1);
-            byte[] encrypt = algorithm.Decrypt(buffer);
+            byte[] decrypt = algorithm.Decrypt(buffer);
             key = algorithm.Key;
             iv = algorithm.IV;
-            return encrypt;
+            return decrypt;
         }
 
         /// <summary>

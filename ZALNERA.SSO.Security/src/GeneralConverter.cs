@@ -102,8 +102,7 @@ namespace ZALNERA.SSO.Security
             int outLength = (int)(Math.Ceiling(((double)bytes.Length) / 3) * 4);
             Char[] chars = new Char[outLength];
             Convert.ToBase64CharArray(bytes, 0, bytes.Length, chars, 0);
-            String re = new string(chars);
-            return re;
+            return new string(chars);
         }
 
         /// <summary>

@@ -26,15 +26,13 @@ namespace ZALNERA.SSO.Security.HashAlgorithm
         public override byte[] ComputeHash(byte[] buffer)
         {
             //消息尾部附加密钥
-            byte[] key = new byte[buffer.Length + this.Key.Length];
-            Array.Copy(buffer, 0, key, 0, buffer.Length);
-            Array.Copy(this.Key, 0, key, buffer.Length, this.Key.Length);
+            byte[] keyedBuffer = new byte[buffer.Length + this.Key.Length];
+            Array.Copy(buffer, 0, keyedBuffer, 0, buffer.Length);
+            Array.Copy(this.Key, 0, keyedBuffer, buffer.Length, this.Key.Length);
 
             var algorithm = new System.Security.Cryptography.SHA256Managed();
-            algorithm.ComputeHash(key);
-            var result = algorithm.Hash;
-
-            return result;
+            algorithm.ComputeHash(keyedBuffer);
+            return algorithm.Hash;
         }
     }
 }

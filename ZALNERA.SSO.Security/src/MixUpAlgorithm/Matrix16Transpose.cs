@@ -166,38 +166,38 @@ namespace ZALNERA.SSO.Security.MixUpAlgorithm
         {
             byte[] buffer = null;
 
-            buffer = new byte[2];//数据体
+            buffer = new byte[TOKEN_HEADER_LENGTH];//数据体
             Array.Copy(decryptData, 0, buffer, 0, buffer.Length);
-            int TOKEN_LEN = GeneralConverter.ToInt32(buffer);
+            int tokenLength = GeneralConverter.ToInt32(buffer);
 
-            buffer = new byte[1];//密钥
-            Array.Copy(decryptData, 2, buffer, 0, buffer.Length);
-            int KEY_LEN = GeneralConverter.ToInt32(buffer);
+            buffer = new byte[KEY_HEADER_LENGTH];//密钥
+            Array.Copy(decryptData, TOKEN_HEADER_LENGTH, buffer, 0, buffer.Length);
+            int keyLength = GeneralConverter.ToInt32(buffer);
 
-            buffer = new byte[1];//初始向量
-            Array.Copy(decryptData, 3, buffer, 0, buffer.Length);
-            int IV_LEN = GeneralConverter.ToInt32(buffer);
+            buffer = new byte[IV_HEADER_LENGTH];//初始向量
+            Array.Copy(decryptData, TOKEN_HEADER_LENGTH + KEY_HEADER_LENGTH, buffer, 0, buffer.Length);
+            int ivLength = GeneralConverter.ToInt32(buffer);
 
-            buffer = new byte[1];//矩阵尺寸
-            Array.Copy(decryptData, 4, buffer, 0, buffer.Length);
-            int MATRIX_LEN = GeneralConverter.ToInt32(buffer);
+            buffer = new byte[MATRIX_HEADER_LENGTH];//矩阵尺寸
+            Array.Copy(decryptData, TOKEN_HEADER_LENGTH + KEY_HEADER_LENGTH + IV_HEADER_LENGTH, buffer, 0, buffer.Length);
+            int matrixLength = GeneralConverter.ToInt32(buffer);
 
             //分割KEY
-            buffer = new byte[KEY_LEN];
+            buffer = new byte[keyLength];
             Array.Copy(decryptData, KEY_HEADER_LENGTH + IV_HEADER_LENGTH +
                 MATRIX_HEADER_LENGTH + TOKEN_HEADER_LENGTH, buffer, 0, buffer.Length);
             this.Key = buffer;
 
             //分割原始数据
-            buffer = new byte[TOKEN_LEN];
+            buffer = new byte[tokenLength];
             Array.Copy(decryptData, KEY_HEADER_LENGTH + IV_HEADER_LENGTH +
-                MATRIX_HEADER_LENGTH + TOKEN_HEADER_LENGTH + KEY_LEN, buffer, 0, buffer.Length);
+                MATRIX_HEADER_LENGTH + TOKEN_HEADER_LENGTH + keyLength, buffer, 0, buffer.Length);
             this._contents[MatrixTypes.TOKEN] = buffer;
 
             //分割IV
-            buffer = new byte[IV_LEN];
+            buffer = new byte[ivLength];
             Array.Copy(decryptData, KEY_HEADER_LENGTH + IV_HEADER_LENGTH +
-                MATRIX_HEADER_LENGTH + TOKEN_HEADER_LENGTH + KEY_LEN + TOKEN_LEN, buffer, 0, buffer.Length);
+                MATRIX_HEADER_LENGTH + TOKEN_HEADER_LENGTH + keyLength + tokenLength, buffer, 0, buffer.Length);
             this.IV = buffer;
         }
 
@@ -273,22 +273,22 @@ namespace ZALNERA.SSO.Security.MixUpAlgorithm
         {
             if (type == MatrixTypes.TOKEN)
             {
-                byte[] buffer = GeneralConverter.GetBytes(value, 2);
+                byte[] buffer = GeneralConverter.GetBytes(value, TOKEN_HEADER_LENGTH);
                 this._headers[MatrixTypes.TOKEN] = buffer;
             }
             else if (type == MatrixTypes.KEY)
             {
-                byte[] buffer = GeneralConverter.GetBytes(value, 1);
+                byte[] buffer = GeneralConverter.GetBytes(value, KEY_HEADER_LENGTH);
                 this._headers[MatrixTypes.KEY] = buffer;
             }
             else if (type == MatrixTypes.IV)
             {
-                byte[] buffer = GeneralConverter.GetBytes(value, 1);
+                byte[] buffer = GeneralConverter.GetBytes(value, IV_HEADER_LENGTH);
                 this._headers[MatrixTypes.IV] = buffer;
             }
             else if (type == MatrixTypes.MATRIX)
             {
-                byte[] buffer = GeneralConverter.GetBytes(value, 1);
+                byte[] buffer = GeneralConverter.GetBytes(value, MATRIX_HEADER_LENGTH);
                 this._headers[MatrixTypes.MATRIX] = buffer;
             }
         }
