@@ -27,9 +27,9 @@ namespace ZALNERA.SSO.Service {
         public static bool Authenticate(string userName, string password) {
             bool result = false;
             try {
-                ActiveDirectoryConfiguration daSettings = SSOSettings.Instance.ActiveDirectorySettings;
+                ActiveDirectoryConfiguration adSettings = SSOSettings.Instance.ActiveDirectorySettings;
                 using (DirectoryEntry root = new DirectoryEntry()) {
-                    root.Path = "LDAP://" + daSettings.Server + "/" + daSettings.DirectoryPath;
+                    root.Path = "LDAP://" + adSettings.Server + "/" + adSettings.DirectoryPath;
                     root.Username = userName;
                     root.Password = password;
                     object nativeObject = root.NativeObject;

@@ -2,7 +2,7 @@ using System;
 using ZALNERA.SSO.Claims;
 using ZALNERA.SSO.Utility;
 using ZALNERA.SSO.Utility.LDAP;
-using MSL = ZALNERA.SSO.Utility.Logging;
+using ZALNERA.SSO.Utility.Logging;
 using ZALNERA.SSO.Management.BLL;
 using ZALNERA.SSO.Management.DAL.Models;
 using ZALNERA.SSO.Utility.Enumerator;
@@ -10,7 +10,7 @@ using ZALNERA.SSO.Tokens;
 using System.Web;
 namespace ZALNERA.SSO.Service {
     public class ClaimsAuthenticationManager {
-        private readonly MSL.ILogger logger = MSL.LogManager.GetLogger(typeof (ClaimsAuthenticationManager));
+        private readonly ILogger logger = LogManager.GetLogger(typeof (ClaimsAuthenticationManager));
 
         /// <summary>
         /// Authenticates the specified principal.
@@ -42,8 +42,8 @@ namespace ZALNERA.SSO.Service {
             try {
                 string userSource = SSOSettings.Instance.UserSource;
                 if (userSource =="AD") {
-                    ActiveDirectoryConfiguration daSettings = SSOSettings.Instance.ActiveDirectorySettings;
-                    LDAPMembershipProvider provider = new LDAPMembershipProvider(daSettings.Server, daSettings.Domain, daSettings.DirectoryPath, daSettings.UserName, daSettings.Password);
+                    ActiveDirectoryConfiguration adSettings = SSOSettings.Instance.ActiveDirectorySettings;
+                    LDAPMembershipProvider provider = new LDAPMembershipProvider(adSettings.Server, adSettings.Domain, adSettings.DirectoryPath, adSettings.UserName, adSettings.Password);
                     PwdRuleExceptionService pwdRuleExceptionService = new PwdRuleExceptionService();
                     if (pwdRuleExceptionService.Exists(userName, 1) || SSOSettings.Instance.LocalModelSource != Enum.GetName(typeof(LocalModelType), LocalModelType.AutoSynchronization)) {
                         provider.MaxPwdAge = TimeSpan.FromDays(36500);//状态如果是不使用密码策略则将密码有效期设置未100年
@@ -62,10 +62,10 @@ namespace ZALNERA.SSO.Service {
                 } else if (userSource == "ADorLDAP" || userSource == "LDAPtoAD") {
                     UserAuthTypeService userAuthTypeService = new UserAuthTypeService();
                     UserAuthType userAuthType = userAuthTypeService.GetModel(userName);
-                    ActiveDirectoryConfiguration daSettings = SSOSettings.Instance.ActiveDirectorySettings;
-                    LDAPMembershipProvider provider = new LDAPMembershipProvider(daSettings.Server, daSettings.Domain, daSettings.DirectoryPath, daSettings.UserName, daSettings.Password);
+                    ActiveDirectoryConfiguration adSettings = SSOSettings.Instance.ActiveDirectorySettings;
+                    LDAPMembershipProvider provider = new LDAPMembershipProvider(adSettings.Server, adSettings.Domain, adSettings.DirectoryPath, adSettings.UserName, adSettings.Password);
                     if (userAuthType !=null) {
-                        bool isUpadate = false;
+                        bool isUpdate = false;
                         if (userAuthType.AuthType == 1) {
                             PwdRuleExceptionService pwdRuleExceptionService = new PwdRuleExceptionService();
                             if (pwdRuleExceptionService.Exists(userName, 1) || SSOSettings.Instance.LocalModelSource != Enum.GetName(typeof(LocalModelType), LocalModelType.AutoSynchronization)) {
@@ -85,7 +85,7 @@ namespace ZALNERA.SSO.Service {
                                         userAuthType.RemarkType = 1;
                                         userAuthType.Remark = "Ldap的密码迁移到AD出错";
                                     }
-                                    isUpadate = true;
+                                    isUpdate = true;
                                 }
                             } else {
                                 validateCode = ValidateCode.UserNameOrPasswordUncorrent;
@@ -109,10 +109,10 @@ namespace ZALNERA.SSO.Service {
                                         userAuthType.Remark = "Ldap的密码迁移到AD出错";
                                     }
                                 }
-                                isUpadate = true;
+                                isUpdate = true;
                             } else if (validateCode != ValidateCode.UserNotExists) {
                                 userAuthType.InLDAP = true;
-                                isUpadate = true;
+                                isUpdate = true;
                             }else {
                                 validateCode = ValidateCode.UserNameOrPasswordUncorrent;
                                 error = "用户名或密码错误";
@@ -128,15 +128,15 @@ namespace ZALNERA.SSO.Service {
                                 } else if (codeValide != ValidateCode.UserNotExists) {
                                     userAuthType.InAD = true;
                                 }
-                                isUpadate = true;
+                                isUpdate = true;
                             }
                             if (!userAuthType.InAD && !userAuthType.InLDAP) {
                                 userAuthType.RemarkType = 2;
                                 userAuthType.Remark = "用户不存在于AD和LDAP";
-                                isUpadate = true;
+                                isUpdate = true;
                             }
                         }
-                        if (isUpadate) {
+                        if (isUpdate) {
                             userAuthType.UpdateTime = DateTime.Now;
                             userAuthTypeService.Update(userAuthType);
                         }

@@ -6,7 +6,7 @@ using ZALNERA.SSO.Management.BLL;
 using ZALNERA.SSO.Utility;
 using ZALNERA.SSO.Tokens;
 using ZALNERA.SSO.Policy;
-using MSL = ZALNERA.SSO.Utility.Logging;
+using ZALNERA.SSO.Utility.Logging;
 
 
 namespace ZALNERA.SSO.Service {
@@ -14,7 +14,7 @@ namespace ZALNERA.SSO.Service {
     /// Provides authorization capabilities for a request.
     /// </summary>
     public class ClaimsAuthorizationManager {
-        private readonly MSL.ILogger logger = MSL.LogManager.GetLogger(typeof (ClaimsAuthorizationManager));
+        private readonly ILogger logger = LogManager.GetLogger(typeof (ClaimsAuthorizationManager));
 
         /// <summary>
         /// Authorizes the specified principal.
@@ -35,7 +35,7 @@ namespace ZALNERA.SSO.Service {
                 throw new ArgumentNullException("principal.Identity.UserName");
 
             AuthInfoService authInfoSrv = new AuthInfoService();
-            Dictionary<string, Management.DAL.Models.ConnectedSystem> systemCodesDB = authInfoSrv.GetUserAllSystemCodeByUserID(principal.Identity.UserName.ToString());
+            Dictionary<string, Management.DAL.Models.ConnectedSystem> systemCodesDB = authInfoSrv.GetUserAllSystemCodeByUserID(principal.Identity.UserName);
             ConnectedSystemService systemService = new ConnectedSystemService();
             List<Management.DAL.Models.ConnectedSystem> sysDefaultList = systemService.GetConnectedSystemList(" DefaultSystem=1 ");
             if (sysDefaultList.Count > 0) {
@@ -46,8 +46,7 @@ namespace ZALNERA.SSO.Service {
                 }
             }
             SystemUserBlockService userBlockService = new SystemUserBlockService();
-            List<Management.DAL.Models.SystemUserBlock> currUserBlockSystems = new List<Management.DAL.Models.SystemUserBlock>();
-            currUserBlockSystems = userBlockService.GetModelList("UserID='" + principal.Identity.UserName.Replace("'", "''") + "'");
+            List<Management.DAL.Models.SystemUserBlock> currUserBlockSystems = userBlockService.GetModelList("UserID='" + principal.Identity.UserName.Replace("'", "''") + "'");
             if (currUserBlockSystems.Count > 0) {
                 foreach (var userBlockSystem in currUserBlockSystems) {
                     if (systemCodesDB.ContainsKey(userBlockSystem.SystemCode)) {
@@ -90,7 +89,7 @@ namespace ZALNERA.SSO.Service {
             ApplyAuthorizationPolicies(principal);
 
             var req = System.Web.HttpContext.Current.Request;
-            if (!string.IsNullOrEmpty(req.QueryString["mobileExpireTime"]) && req.QueryString["mobileExpireTime"].ToString() == "1") {
+            if (!string.IsNullOrEmpty(req.QueryString["mobileExpireTime"]) && req.QueryString["mobileExpireTime"] == "1") {
                 if (!string.IsNullOrEmpty(principal.Identity.Claims["mobileExpireTime"])) {
                     principal.Identity.Claims["expireTime"] = principal.Identity.Claims["mobileExpireTime"];
                 }

@@ -35,8 +35,8 @@ namespace ZALNERA.SSO.Service
             claimsIdentity.Password = password;
             claimsIdentity.LogonTime = DateTime.Now;
 
-            var site = new Management.BLL.UserService();
-            var entity = site.GetUser(username);
+            var userService = new Management.BLL.UserService();
+            var entity = userService.GetUser(username);
             if(entity == null)
             {
                 validateCode = ValidateCode.UserIsNull;  // 前台展示密码错误
@@ -94,8 +94,7 @@ namespace ZALNERA.SSO.Service
             claimsIdentity.LogonTime = DateTime.Now;
 
             ClaimsPrincipal claimsPrincipal = new ClaimsPrincipal(claimsIdentity);
-            DateTime clientDate = DateTime.Now;
-            claimsPrincipal.ClientDate = clientDate;
+            claimsPrincipal.ClientDate = DateTime.Now;
 
 
             bool authenticated = ServiceConfiguration.Instance.AuthenticationManager.Authenticate(claimsPrincipal, out validateCode);
@@ -156,11 +155,9 @@ namespace ZALNERA.SSO.Service
             claimsIdentity.LogonTime = DateTime.Now;
 
             ClaimsPrincipal claimsPrincipal = new ClaimsPrincipal(claimsIdentity);
-            DateTime clientDate = DateTime.Now;
-            claimsPrincipal.ClientDate = clientDate;
+            claimsPrincipal.ClientDate = DateTime.Now;
 
-            bool authenticated = ServiceConfiguration.Instance.AuthenticationManager.Authenticate(claimsPrincipal, out validateCode);
-            return authenticated;
+            return ServiceConfiguration.Instance.AuthenticationManager.Authenticate(claimsPrincipal, out validateCode);
         }
     }
 }

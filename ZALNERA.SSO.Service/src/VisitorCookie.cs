@@ -7,7 +7,7 @@ namespace ZALNERA.SSO.Service {
     public class VisitorCookie {
         const string _cookieName = "wd_sso_user";
 
-        const string _defualtUserInfo = ":false:";
+        const string _defaultUserInfo = ":false:";
 
         private const string spliter = ":";
 
@@ -46,7 +46,7 @@ namespace ZALNERA.SSO.Service {
             if (!string.IsNullOrEmpty(usercookie)) {
                 usercookie = Decrypt(usercookie);
             } else {
-                usercookie = _defualtUserInfo;
+                usercookie = _defaultUserInfo;
             }
 
             if (!string.IsNullOrEmpty(usercookie)) {
@@ -106,7 +106,7 @@ namespace ZALNERA.SSO.Service {
                 }
                 return GeneralConverter.GetUTF8String(dest);
             } catch (Exception) {
-                return _defualtUserInfo;
+                return _defaultUserInfo;
             }
 
         }
