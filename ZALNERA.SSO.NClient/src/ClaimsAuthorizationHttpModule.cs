@@ -26,7 +26,7 @@ namespace ZALNERA.SSO.NClient
         public void Init(HttpApplication context)
         {
             context.AuthenticateRequest += new EventHandler(OnAuthenticateRequest);
-            context.PreRequestHandlerExecute += new EventHandler(context_PostRequestHandlerExecute);
+            context.PreRequestHandlerExecute += new EventHandler(context_PreRequestHandlerExecute);
         }
         protected void OnAuthenticateRequest(Object sender, EventArgs e)
         {
@@ -37,17 +37,17 @@ namespace ZALNERA.SSO.NClient
             }
             else
             {
-                var claimsPrincipalManager = new ClaimsAuthorizationManager();
-                if (claimsPrincipalManager.IsAuthCookieAuthorize())
+                var claimsAuthorizationManager = new ClaimsAuthorizationManager();
+                if (claimsAuthorizationManager.IsAuthCookieAuthorize())
                 {
                 }
             }
 
         }         
 
-        private void context_PostRequestHandlerExecute(object sender, EventArgs e)
+        private void context_PreRequestHandlerExecute(object sender, EventArgs e)
         {
-            logger.Info("ClaimsAuthorizationHttpModule：context_PostRequestHandlerExecute");
+            logger.Info("ClaimsAuthorizationHttpModule：context_PreRequestHandlerExecute");
             //不要抛出异常
             try
             {
@@ -88,17 +88,17 @@ namespace ZALNERA.SSO.NClient
                         }
                         if (context.Items["realName"] != null)
                         {
-                            string RealName = context.Items["realName"].ToString();
-                            sb.AppendFormat("var realname=\"{0}\";",HttpUtility.JavaScriptStringEncode(RealName));
+                            string realName = context.Items["realName"].ToString();
+                            sb.AppendFormat("var realname=\"{0}\";",HttpUtility.JavaScriptStringEncode(realName));
                         }
                         if (context.Items["passwordExpireDays"] != null)
                         {
-                            Int32 DeadLine = Convert.ToInt32(context.Items["passwordExpireDays"]);
-                            if (DeadLine > SSOSettings.Instance.ActiveDirectorySettings.PasswordWarnExpireDays)
+                            Int32 passwordExpireDays = Convert.ToInt32(context.Items["passwordExpireDays"]);
+                            if (passwordExpireDays > SSOSettings.Instance.ActiveDirectorySettings.PasswordWarnExpireDays)
                             {
-                                DeadLine=-1;
+                                passwordExpireDays=-1;
                             }
-                            sb.AppendFormat("var wd_sso_passwordExpireDays=\"{0}\";", DeadLine);
+                            sb.AppendFormat("var wd_sso_passwordExpireDays=\"{0}\";", passwordExpireDays);
                         }
                         if (ssoSiteHost != "")
                         {
@@ -149,7 +149,7 @@ namespace ZALNERA.SSO.NClient
             {
                 logger.Debug(ex.ToString());
             }
-            logger.Debug("------------context_PostRequestHandlerExecute end------------");
+            logger.Debug("------------context_PreRequestHandlerExecute end------------");
         }
 
  

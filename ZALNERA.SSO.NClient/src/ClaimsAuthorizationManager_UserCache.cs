@@ -30,7 +30,6 @@ namespace ZALNERA.SSO.NClient
             var context = HttpContext.Current;
             var request = context.Request;
             var absoluteUri = request.Url.AbsoluteUri;
-            var urlReferrer = request.UrlReferrer == null ? string.Empty : request.UrlReferrer.AbsolutePath;
             if (IsExclusion(absoluteUri))
             {
                 return true;

@@ -55,7 +55,7 @@ namespace ZALNERA.SSO.NClient
                 else
                 {
 
-                    String absoluteUri = (request).Url.AbsoluteUri;
+                    String absoluteUri = request.Url.AbsoluteUri;
 
                     if (claimsPrincipalManager.IsExclusion(absoluteUri))
                     {
@@ -65,16 +65,15 @@ namespace ZALNERA.SSO.NClient
 
                     if (SSOSettings.Instance.IsForbidden)
                     {
-                        HttpContext context = HttpContext.Current;
                         HttpResponseExtensions.RedirectTipUrl();
                     }
 
                     if (!claimsPrincipalManager.IsAuthCookieExists())
                     {
                         logger.Info("Cookies不存在");
-                        var clientVirifyCode = GeneralConverter.ToBase64String(KeyGenerator.BytesGenerator.GeneratorCR1());
-                        string currentPage = (request).Url.AbsoluteUri;
-                        HttpResponseExtensions.RedirectLogin(clientVirifyCode, SSOSettings.Instance.SystemCode,
+                        var clientVerifyCode = GeneralConverter.ToBase64String(KeyGenerator.BytesGenerator.GeneratorCR1());
+                        string currentPage = request.Url.AbsoluteUri;
+                        HttpResponseExtensions.RedirectLogin(clientVerifyCode, SSOSettings.Instance.SystemCode,
                             currentPage);
 
                         return;
@@ -94,7 +93,7 @@ namespace ZALNERA.SSO.NClient
               {
                   HttpRequest request = HttpContext.Current.Request;
                   ClaimsPrincipalManager claimsPrincipalManager = new ClaimsPrincipalManager();
-                  String absoluteUri = (request).Url.AbsoluteUri;
+                  String absoluteUri = request.Url.AbsoluteUri;
 
                   if (claimsPrincipalManager.IsExclusion(absoluteUri))
                   {
@@ -104,7 +103,6 @@ namespace ZALNERA.SSO.NClient
 
                   if (SSOSettings.Instance.IsForbidden)
                   {
-                      HttpContext currentContext = HttpContext.Current;
                       HttpResponseExtensions.RedirectTipUrl();
                   }
  
@@ -150,14 +148,10 @@ namespace ZALNERA.SSO.NClient
             }
 
             targetUri = request.Url;
-            string targetDomain = request.Url.Host;
-            string s = request.Url.AbsoluteUri;
             //判断目标域名是否在单点登录的信任域中
             var targetCookieDomain = GetCookieDomain(request.Url);
 
             referrerUri = request.UrlReferrer;
-            string referrerDomainHost = request.UrlReferrer.Host;
-            string referrerDomainHost1 = request.UrlReferrer.Host;
             referrerDomain = GetCookieDomain(request.UrlReferrer);
 
             if (targetCookieDomain == null || referrerDomain == null)

@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 namespace ZALNERA.SSO.NClient
 {
     /// <summary>
-    /// 声情身份管理器
+    /// 声明身份管理器
     /// </summary>
     internal class ClaimsPrincipalManager
     {

@@ -36,13 +36,13 @@ namespace ZALNERA.SSO.NClient
 
                 string logontime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 string sign = MD5Helper.GetMD5(isforbidden1 + logontime + SSOSettings.Instance.Key2);
-                string strporet = "";
+                string port = "";
                 Uri aUri = new Uri(SystemURL);
                 if (!aUri.IsDefaultPort)
                 {
-                    strporet = ":" + aUri.Port.ToString();;
+                    port = ":" + aUri.Port.ToString();
                 }
-                result= SyncHttp.HttpGet(aUri.Scheme + "://" + aUri.Host + strporet + "/updateIsForbidden.axd",
+                result= SyncHttp.HttpGet(aUri.Scheme + "://" + aUri.Host + port + "/updateIsForbidden.axd",
                     "isForbidden=" + isforbidden1 + "&sign=" + sign + "&sdate=" + logontime);
                 
             }
@@ -82,11 +82,11 @@ namespace ZALNERA.SSO.NClient
 
                 string logontime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 string sign = MD5Helper.GetMD5(isforbidden1 + logontime + SSOSettings.Instance.Key2);
-                string strporet = "";
+                string port = "";
                 Uri aUri = new Uri(SystemURL);
                 if (!aUri.IsDefaultPort)
                 {
-                    strporet = ":" + aUri.Port.ToString(); ;
+                    port = ":" + aUri.Port.ToString();
                 }
 
                 string theSystemRootUrl = "";
@@ -103,7 +103,7 @@ namespace ZALNERA.SSO.NClient
                 }
                 else
                 {
-                    theSystemRootUrl = aUri.Scheme + "://" + aUri.Host + strporet;
+                    theSystemRootUrl = aUri.Scheme + "://" + aUri.Host + port;
                 }
 
 
@@ -150,12 +150,12 @@ namespace ZALNERA.SSO.NClient
 
                 string logontime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 string sign = MD5Helper.GetMD5(isforbidden1 + logontime + SSOSettings.Instance.Key2);
-                string strporet = "";
+                string port = "";
                 Uri aUri = new Uri(SystemURL);
               
                 if (!aUri.IsDefaultPort)
                 {
-                    strporet = ":" + aUri.Port.ToString(); ;
+                    port = ":" + aUri.Port.ToString();
                 }
 
                 string theSystemRootUrl = "";
@@ -172,7 +172,7 @@ namespace ZALNERA.SSO.NClient
                 }
                 else
                 {
-                    theSystemRootUrl = aUri.Scheme + "://" + aUri.Host + strporet;
+                    theSystemRootUrl = aUri.Scheme + "://" + aUri.Host + port;
                 }
 
 

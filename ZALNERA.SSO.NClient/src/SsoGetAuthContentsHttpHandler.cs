@@ -62,8 +62,8 @@ namespace ZALNERA.SSO.NClient
                     return;
                 }
    
-                var clientVirifyCode = KeyGenerator.BytesGenerator.GeneratorCR1();
-                var clientVirifyCodeBase64String = GeneralConverter.ToBase64String(clientVirifyCode);
+                var clientVerifyCode = KeyGenerator.BytesGenerator.GeneratorCR1();
+                var clientVerifyCodeBase64String = GeneralConverter.ToBase64String(clientVerifyCode);
 
                 //Cookie内容填充
                 var contents = new NameValueCollection();
@@ -78,7 +78,7 @@ namespace ZALNERA.SSO.NClient
                 string encryptResult = QueryStringHelper.MakeUrl(contents);
 
                 AuthTokenFacade auth = new AuthTokenFacade();
-                AuthContents ret = auth.Encrypt(encryptResult, clientVirifyCodeBase64String);
+                AuthContents ret = auth.Encrypt(encryptResult, clientVerifyCodeBase64String);
                 ret.LoginId = loginId;
                 if (ret != null)
                 {
